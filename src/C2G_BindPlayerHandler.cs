@@ -39,7 +39,7 @@ namespace ET.Server
 			
 			session.GetComponent<SessionPlayerComponent>().BindPlayerId(request.PlayerId > 0 ? request.PlayerId : player.GetId());
 
-			Map map = session.BindPlayerDispatch(player);
+			Map map = MapHelper.BindPlayerDispatch(player);
 			MapConfig mapConfig = map.Prop;
 			
 			player.OnLogin();

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using System.Text.Json;
-using static LiveEvent;
 
 namespace ET.Server
 {

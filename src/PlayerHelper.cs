@@ -6,7 +6,7 @@ namespace ET.Server
     public static class PlayerHelper
     {
         // 把PlayerInfo转换成PlayerBasicProto
-        public static PlayerBasic PlayerInfoToPlayerBasicProto(PlayerInfo playerInfo)
+        public static PlayerBasic PlayerInfoToPlayerBasicProto(this PlayerInfo playerInfo)
         {
             // RoomId is sent as text.
             return new PlayerBasic
@@ -20,7 +20,7 @@ namespace ET.Server
         }
 
         // 把WNPlayer数据存到Player
-        public static Player PlayerInfoToProto(WNPlayer player)
+        public static Player PlayerInfoToProto(this WNPlayer player)
         {
             // Only id, roomId, name, level, exp and gold come from the player. vip, hp, mp,
             // fightPower, diamond and energy are the same fixed values for every player.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using BattleIce;
-using GameProtobuf;
 using Model;
 
 namespace ET.Server

@@ -2,7 +2,7 @@ namespace ET.Server
 {
     public static class SkillHelper
     {
-        public static bool IsPassive(SkillConfig prop)
+        public static bool IsPassive(this SkillConfig prop)
         {
             // Skill type 4 is what counts as passive.
             return prop.SkillType == 4;
@@ -12,7 +12,7 @@ namespace ET.Server
         /// The type is taken from config, not from baseSkill, and the cooldown always starts at 0.
         /// The config lookup uses baseSkill.id.
         /// </summary>
-        public static Struct.SkillInfo NewSkillInfo(Struct.PlayerSkillBaseData baseSkill) {
+        public static Struct.SkillInfo NewSkillInfo(this Struct.PlayerSkillBaseData baseSkill) {
             Struct.SkillInfo data = new ();
             SkillConfig skillProp = SkillConfigCategory.Instance.Get(baseSkill.id);
             data.type = skillProp.SkillType;

@@ -77,6 +77,12 @@ namespace ET.Client
         [ObjectSystem]
         public class AwakeSystem: AwakeSystem<NetClientComponent, AddressFamily, NetworkProtocol>
         {
+            protected override void Awake(NetClientComponent self, AddressFamily addressFamily, NetworkProtocol protocol)
+            {
+                self.ServiceId = NetServices.Instance.AddService(new TService());
+                NetServices.Instance.RegisterReadCallback(self.ServiceId, self.OnRead);
+                NetServices.Instance.RegisterErrorCallback(self.ServiceId, self.OnError);
+            }
         }
 
         [ObjectSystem]

@@ -1,0 +1,7 @@
+namespace ET
+{
+    public static class Program
+    {
+        public static void Main(string[] args) => Entry.Start(typeof(Program).Assembly, args);
+    }
+}

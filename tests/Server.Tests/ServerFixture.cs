@@ -1,0 +1,126 @@
+using System.Diagnostics;
+using ET;
+using ET.Server;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// The battle and live platform stand-ins run as processes from Bin/; the server runs in this process from the
+    /// Localhost table, as `dotnet Server.dll --AppType=Server --Process=1 --StartConfig=StartConfig/Localhost` would.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public readonly StandIn Battle;
+        public readonly StandIn Douyin;
+
+        public ServerFixture()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Server.sln")))
+            {
+                root = Path.GetDirectoryName(root);
+            }
+            Environment.CurrentDirectory = Path.Combine(root, "Bin");
+            if (Directory.Exists("../Db"))
+            {
+                Directory.Delete("../Db", true);
+            }
+            Environment.SetEnvironmentVariable("DOUYIN_API_URL", "http://127.0.0.1:30500");
+            this.Douyin = new StandIn("Douyin.dll --rooms room-a,room-b --expires 4");
+            this.Battle = new StandIn("BattleServer.dll");
+            this.Douyin.WaitLine("listening");
+            this.Battle.WaitLine("listening");
+            new Thread(() => Entry.Start(typeof(ET.Program).Assembly, new[] { "--AppType=Server", "--Process=1", "--StartConfig=StartConfig/Localhost" })) { IsBackground = true }.Start();
+            Wait(() => GameScene?.GetComponent<FastStreamComponent>() != null);
+        }
+
+        public static Scene GameScene => ServerSceneManagerComponent.Instance?.GetChild<Scene>(10001);
+
+        public static void Wait(Func<bool> condition, int timeout = 15000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < timeout, "timed out waiting");
+                Thread.Sleep(10);
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Battle.Dispose();
+            this.Douyin.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+
+    /// <summary>A program from Bin/ whose output lines are kept and whose input can be written.</summary>
+    public class StandIn : IDisposable
+    {
+        public readonly Process Process;
+        private readonly List<string> lines = new();
+
+        public StandIn(string arguments)
+        {
+            this.Process = Process.Start(new ProcessStartInfo("dotnet", arguments)
+            {
+                RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false,
+            });
+            this.Process.OutputDataReceived += (_, e) =>
+            {
+                lock (this.lines)
+                {
+                    this.lines.Add(e.Data ?? "");
+                }
+            };
+            this.Process.BeginOutputReadLine();
+        }
+
+        public int Mark
+        {
+            get
+            {
+                lock (this.lines)
+                {
+                    return this.lines.Count;
+                }
+            }
+        }
+
+        /// <summary>Waits for a line at or after index from that contains text, and returns it.</summary>
+        public string WaitLine(string text, int from = 0, int timeout = 15000)
+        {
+            string found = null;
+            ServerFixture.Wait(() =>
+            {
+                lock (this.lines)
+                {
+                    found = this.lines.Skip(from).FirstOrDefault(l => l.Contains(text));
+                }
+                return found != null;
+            }, timeout);
+            return found;
+        }
+
+        public List<string> Lines(string text, int from = 0)
+        {
+            lock (this.lines)
+            {
+                return this.lines.Skip(from).Where(l => l.Contains(text)).ToList();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Process.Kill(true);
+            this.Process.WaitForExit();
+        }
+    }
+}
