@@ -49,6 +49,25 @@ namespace Server.Tests
             }
         }
 
+        /// <summary>Runs an ETTask on the server's main thread and returns its result.</summary>
+        public static T OnMain<T>(Func<ETTask<T>> run)
+        {
+            TaskCompletionSource<T> done = new();
+            MainThreadSynchronizationContext.Instance.Post(async _ =>
+            {
+                try
+                {
+                    done.SetResult(await run());
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            }, null);
+            Assert.True(done.Task.Wait(15000), "timed out on the main thread");
+            return done.Task.Result;
+        }
+
         public void Dispose()
         {
             this.Battle.Dispose();
