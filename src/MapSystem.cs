@@ -241,7 +241,7 @@ namespace ET.Server
             try
             {
                 self.GetZoneManager().playerLeaveRequest(player.GetId().ToString().Trim(),
-                   self.InstanceId.ToString().Trim(),
+                   self.Id.ToString().Trim(),
                    keepObject);
             }
             catch (Exception e)

@@ -81,12 +81,11 @@ namespace ET.Server
             }
 
             // MoveSpeed is in ten-thousandths. With a Tenthousand of 10000, a value of 5000 gives
-            // _InitSpeed × 0.5. Adding the "MoveSpeed" key again throws if a positive MoveSpeed
-            // was already added above.
+            // _InitSpeed × 0.5. The computed speed replaces the "MoveSpeed" entry added above.
             var moveSpeed = addInflus.TryGetValue(PlayerBtlData.MoveSpeed.ToString(), out var value) ? value : 0f;
             var initSpeed =
                 self.CharacterProp._InitSpeed * (moveSpeed / (float)self.Tenthousand);
-            addInflus.Add("MoveSpeed", initSpeed);
+            addInflus["MoveSpeed"] = initSpeed;
 
             return addInflus;
         }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using ET;
 using ET.Server;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -68,6 +69,12 @@ namespace Server.Tests
             return done.Task.Result;
         }
 
+        public static T OnMain<T>(Func<T> run) => OnMain(async () =>
+        {
+            await ETTask.CompletedTask;
+            return run();
+        });
+
         public void Dispose()
         {
             this.Battle.Dispose();
@@ -125,6 +132,15 @@ namespace Server.Tests
                 }
                 return found != null;
             }, timeout);
+            return found;
+        }
+
+        /// <summary>Waits for a call "operation [args]" printed at or after index from whose args match.</summary>
+        public JArray WaitCall(string operation, int from, Func<JArray, bool> match = null)
+        {
+            JArray found = null;
+            ServerFixture.Wait(() => (found = this.Lines(operation + " [", from).Select(l => JArray.Parse(l[(operation.Length + 1)..]))
+                    .FirstOrDefault(a => match == null || match(a))) != null);
             return found;
         }
 
