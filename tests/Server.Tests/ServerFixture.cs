@@ -69,6 +69,13 @@ namespace Server.Tests
             return done.Task.Result;
         }
 
+        /// <summary>Sends an actor message to the Game scene 10001, as the program's own senders do.</summary>
+        public static void SendActor(IActorMessage message) => OnMain(() =>
+        {
+            MessageHelper.SendActor(GameScene.InstanceId, message);
+            return true;
+        });
+
         public static T OnMain<T>(Func<T> run) => OnMain(async () =>
         {
             await ETTask.CompletedTask;
@@ -108,6 +115,8 @@ namespace Server.Tests
             };
             this.Process.BeginOutputReadLine();
         }
+
+        public void Send(string line) => this.Process.StandardInput.WriteLine(line);
 
         public int Mark
         {
