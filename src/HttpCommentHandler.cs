@@ -151,10 +151,9 @@ namespace ET.Server
                     });
                     break;
                 }
-
-                HttpHelper.Response(context, response);
             }
 
+            HttpHelper.Response(context, response);
             await ETTask.CompletedTask;
         }
 
@@ -223,10 +222,9 @@ namespace ET.Server
                     });
                     break;
                 }
-
-                HttpHelper.Response(context, response);
             }
 
+            HttpHelper.Response(context, response);
             await ETTask.CompletedTask;
         }
 
@@ -281,10 +279,9 @@ namespace ET.Server
                     });
                     break;
                 }
-
-                HttpHelper.Response(context, response);
             }
 
+            HttpHelper.Response(context, response);
             await ETTask.CompletedTask;
         }
     }

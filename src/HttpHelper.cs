@@ -33,6 +33,16 @@ namespace ET.Server
         }
 
         /// <summary>
+        /// The setting DOUYIN_API_URL (a scheme and host such as http://127.0.0.1:30500) points the platform
+        /// requests at another server; unset, the written addresses stay.
+        /// </summary>
+        private static string PlatformUrl(string url)
+        {
+            string host = Environment.GetEnvironmentVariable("DOUYIN_API_URL");
+            return string.IsNullOrEmpty(host) ? url : host.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+
+        /// <summary>
         /// 发送POST请求
         /// </summary>
         /// <param name="url">请求URL</param>
@@ -67,7 +77,7 @@ namespace ET.Server
             HttpContent httpContent = new StringContent(JsonConvert.SerializeObject(param), Encoding.UTF8, "application/json");
 
             //请求出果
-            var response = client.PostAsync(url, httpContent).Result;
+            var response = client.PostAsync(PlatformUrl(url), httpContent).Result;
             if (response.IsSuccessStatusCode)
             {
                 return response.Content.ReadAsStringAsync().Result;
@@ -106,7 +116,7 @@ namespace ET.Server
             }
 
             //添加GET请求参数
-            var url = new StringBuilder(baseUrl);
+            var url = new StringBuilder(PlatformUrl(baseUrl));
             if (param != null && param.Count >= 0)
             {
                 url.Append('?');

@@ -37,6 +37,7 @@ namespace ET.Server
                     scene.AddComponent<GameTokenInfoComponent>();
                     scene.AddComponent<GamePlayerComponent>();
                     scene.AddComponent<GameMapComponent>();
+                    scene.AddComponent<GameDouyinComponent>();
                     scene.AddComponent<BattleIceAgentComponent>();
                     scene.AddComponent<ObjectWait>();
                     break;
