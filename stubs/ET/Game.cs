@@ -105,9 +105,8 @@ namespace ET
         private readonly List<(long Id, long Time, Action Action)> timers = new();
         private long ids;
 
-        private long Add(long time, Action action)
+        private long Add(long id, long time, Action action)
         {
-            long id = Interlocked.Increment(ref this.ids);
             lock (this.timers)
             {
                 this.timers.Add((id, time, action));
@@ -118,21 +117,20 @@ namespace ET
         public ETTask WaitAsync(long time)
         {
             ETTask task = new();
-            this.Add(TimeHelper.ClientNow() + time, task.SetResult);
+            this.Add(Interlocked.Increment(ref this.ids), TimeHelper.ClientNow() + time, task.SetResult);
             return task;
         }
 
-        /// <summary>Runs the [Invoke(type)] ATimer with args every time ms until removed.</summary>
+        /// <summary>Runs the [Invoke(type)] ATimer with args every time ms until removed; the id stays the same.</summary>
         public long NewRepeatedTimer(long time, int type, object args)
         {
-            long id = 0;
+            long id = Interlocked.Increment(ref this.ids);
             void Tick()
             {
-                id = this.Add(TimeHelper.ClientNow() + time, Tick);
+                this.Add(id, TimeHelper.ClientNow() + time, Tick);
                 (EventSystem.Instance.GetInvoke(type) as ITimer)?.Handle(args);
             }
-            id = this.Add(TimeHelper.ClientNow() + time, Tick);
-            return id;
+            return this.Add(id, TimeHelper.ClientNow() + time, Tick);
         }
 
         public void Remove(ref long id)
