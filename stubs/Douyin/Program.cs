@@ -90,9 +90,10 @@ static class Program
         ctx.Response.Close();
     }
 
+    // A token is still taken for one second past its expiry, as the caller counts expires_in from when it got the answer.
     static bool ValidToken(string t)
     {
-        return t != null && tokens.TryGetValue(t, out DateTime exp) && exp > DateTime.UtcNow;
+        return t != null && tokens.TryGetValue(t, out DateTime exp) && exp.AddSeconds(1) > DateTime.UtcNow;
     }
 
     static JObject Token(JObject b)

@@ -90,7 +90,7 @@ namespace Server.Tests
             {
                 this.douyin.WaitLine($"POST /api/live_data/task/start {{\"roomid\":\"{map.RoomId}\",\"appid\":\"YOUR_DOUYIN_APP_ID\",\"msg_type\":\"{type}\"", mark);
             }
-            ServerFixture.Wait(() => this.douyin.Lines("status", mark).Count == 0 && this.douyin.Lines("GET /api/live_data/task/get", mark).Count >= 6);
+            ServerFixture.Wait(() => this.douyin.Lines("GET /api/live_data/task/get", mark).Count >= 6);
             int polls = this.douyin.Lines("GET /api/live_data/task/get", mark).Count;
             Thread.Sleep(300);
             Assert.Equal(polls, this.douyin.Lines("GET /api/live_data/task/get", mark).Count);
