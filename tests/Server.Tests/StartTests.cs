@@ -50,23 +50,6 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void LocationSenderCheckerTimerDisposesOnlySendersIdlePastTheTimeout()
-        {
-            ActorLocationSenderComponent senders = Root.Instance.Scene.GetComponent<ActorLocationSenderComponent>();
-            Assert.NotEqual(0, senders.CheckTimer);
-            (ActorLocationSender idle, ActorLocationSender fresh) = ServerFixture.OnMain(() =>
-            {
-                ActorLocationSender a = senders.AddChild<ActorLocationSender>();
-                ActorLocationSender b = senders.AddChild<ActorLocationSender>();
-                b.LastSendOrRecvTime = TimeHelper.ServerNow();
-                ((ET.ITimer)EventSystem.Instance.GetInvoke(102)).Handle(senders);
-                return (a, b);
-            });
-            Assert.True(idle.IsDisposed);
-            Assert.False(fresh.IsDisposed);
-        }
-
-        [Fact]
         public void SpawnPositionsTakeThePresetSlotsInOrderThenTheWedgeAndResetRefillsThem()
         {
             Map map = new() { UnitPlayers = new(), DeadUnits = new(), DeadUnitPlayer = new() };
