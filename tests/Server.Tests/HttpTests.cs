@@ -9,7 +9,7 @@ namespace Server.Tests
     [Collection("Server")]
     public class HttpTests
     {
-        private static readonly HttpClient http = new() { BaseAddress = new Uri("http://127.0.0.1:30300") };
+        internal static readonly HttpClient http = new() { BaseAddress = new Uri("http://127.0.0.1:30300") };
 
         [Fact]
         public void GetRouterListsTheRealmsAndRouters()

@@ -11,7 +11,6 @@ namespace Server.Tests
     [Collection("Server")]
     public class PlatformTests
     {
-        private static readonly HttpClient http = new() { BaseAddress = new Uri("http://127.0.0.1:30300") };
         private readonly StandIn douyin;
         private readonly StandIn battle;
 
@@ -35,7 +34,7 @@ namespace Server.Tests
             {
                 request.Headers.Add(header.Key, header.Value);
             }
-            return http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+            return HttpTests.http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
         }
 
         private static JObject Entry(string openId, params (string, object)[] fields)

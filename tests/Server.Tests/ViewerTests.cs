@@ -52,7 +52,8 @@ namespace Server.Tests
             Assert.Equal((96f, 216f), ((float)unit["x"], (float)unit["y"]));
             mark = this.battle.Mark;
             Comment(map, "v1", "3");
-            Assert.Equal((111, 102f, 216f), ((int)this.AddUnits(map, mark)[0]["id"], (float)this.AddUnits(map, mark)[0]["x"], (float)this.AddUnits(map, mark)[0]["y"]));
+            unit = this.AddUnits(map, mark)[0];
+            Assert.Equal((111, 102f, 216f), ((int)unit["id"], (float)unit["x"], (float)unit["y"]));
             Comment(map, "v2", "5");
             Comment(map, "v3", "");
             Comment(map, "v1", "1");
