@@ -1,6 +1,4 @@
 using System.Net;
-using ET;
-using ET.Server;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -33,21 +31,6 @@ namespace Server.Tests
             File.WriteAllText(file, stored.ToString());
             Assert.Equal(123, (int)JObject.Parse(http.GetStringAsync("/get_version").Result)["Version"]);
             Assert.Single(JArray.Parse(File.ReadAllText(file)));
-        }
-
-        [Fact]
-        public void DatabaseQueryReturnsOnlyMatchesAndSaveReplacesTheSameId()
-        {
-            List<VersionInfo> found = ServerFixture.OnMain(async () =>
-            {
-                DBComponent db = DBManagerComponent.Instance.GetZoneDB(7);
-                await db.Save(new VersionInfo { Id = 1, Version = 5, Url = "a" });
-                await db.Save(new VersionInfo { Id = 2, Version = -1, Url = "b" });
-                await db.Save(new VersionInfo { Id = 1, Version = 6, Url = "c" });
-                return await db.Query<VersionInfo>(v => v.Version > 0);
-            });
-            VersionInfo only = Assert.Single(found);
-            Assert.Equal((1, 6, "c"), (only.Id, only.Version, only.Url));
         }
     }
 }

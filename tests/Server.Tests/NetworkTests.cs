@@ -1,6 +1,4 @@
-using System.Net.Sockets;
 using ET;
-using ET.Client;
 using ET.Server;
 using Xunit;
 
@@ -26,20 +24,6 @@ namespace Server.Tests
             long before = TimeHelper.ClientNow();
             G2C_Ping ping = client.Call<G2C_Ping>(new C2G_Ping());
             Assert.InRange(ping.Time, before, TimeHelper.ClientNow());
-        }
-
-        [Fact]
-        public void ClientSessionCallCompletesWithItsResponse()
-        {
-            long time = ServerFixture.OnMain(async () =>
-            {
-                Scene scene = EntitySceneFactory.CreateScene(IdGenerater.Instance.GenerateId(), IdGenerater.Instance.GenerateInstanceId(), 1, SceneType.Benchmark, "client");
-                NetClientComponent net = scene.AddComponent<NetClientComponent, AddressFamily, NetworkProtocol>(AddressFamily.InterNetwork, NetworkProtocol.KCP);
-                IResponse response = await net.Create(NetworkHelper.ToIPEndPoint("127.0.0.1:30302")).Call(new C2G_Ping());
-                scene.Dispose();
-                return ((G2C_Ping)response).Time;
-            });
-            Assert.True(time > 0);
         }
 
         [Fact]

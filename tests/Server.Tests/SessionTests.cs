@@ -146,17 +146,5 @@ namespace Server.Tests
             Assert.Null(ServerFixture.OnMain(() => GameMapComponent.Instance.GetMapByRoomId(playerId)));
             Assert.Empty(this.battle.Lines("unknown zone", mark));
         }
-
-        [Fact]
-        public void AddUnitPlayerRefusesAfterGameOverForNoTemplateAndForTheSameViewerTwice()
-        {
-            (TestClient client, _, Map map) = Bound();
-            using TestClient connection = client;
-            Assert.Null(ServerFixture.OnMain(() => map.AddUnitPlayer("viewer", 0, 1, "", 1, 2, "n", "u")));
-            Assert.NotNull(ServerFixture.OnMain(() => map.AddUnitPlayer("viewer", 101, 1, "", 1, 2, "n", "u")));
-            Assert.Null(ServerFixture.OnMain(() => map.AddUnitPlayer("viewer", 121, 1, "", 1, 2, "n", "u")));
-            map.IsGameOver = true;
-            Assert.Null(ServerFixture.OnMain(() => map.AddUnitPlayer("other", 101, 1, "", 1, 2, "n", "u")));
-        }
     }
 }

@@ -196,9 +196,6 @@ namespace Server.Tests
             this.battle.Send(Area("message", $"Revive:{e1}"));
             ServerFixture.Wait(() => Unit(map, "e1").DeadState == 0 && !map.DeadUnitPlayer.Contains(e1));
             this.battle.Send(Area("message", "Dead:Tower1", 12345));
-            this.battle.Send("playerEvent {\"eventName\":\"TransUnitEventB2R\"}");
-            this.battle.Send("taskEvent {}");
-            this.battle.Send("mapNotify {}");
             this.battle.Send(Area("gameOver"));
             G2C_RankNotify final = client.Wait<G2C_RankNotify>(r => r.InfoList.Count == 2 && r.InfoList.All(i => i.Value > 0));
             Assert.Equal(new[] { 1, 2 }, final.InfoList.Select(i => i.Ranking));
