@@ -122,11 +122,7 @@ namespace ET
                         this.Routers.Add(config);
                         break;
                     case ET.SceneType.Game:
-                        if (!this.Games.TryGetValue(config.Zone, out List<StartSceneConfig> list))
-                        {
-                            this.Games[config.Zone] = list = new List<StartSceneConfig>();
-                        }
-                        list.Add(config);
+                        this.Games.AddToList(config.Zone, config);
                         break;
                     case ET.SceneType.BenchmarkServer:
                         this.BenchmarkServer = config;

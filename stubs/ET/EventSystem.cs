@@ -167,11 +167,7 @@ namespace ET
                 this.AllTypes.Add(type);
                 foreach (BaseAttribute attr in type.GetCustomAttributes<BaseAttribute>(false))
                 {
-                    if (!this.types.TryGetValue(attr.GetType(), out List<Type> list))
-                    {
-                        this.types[attr.GetType()] = list = new List<Type>();
-                    }
-                    list.Add(type);
+                    this.types.AddToList(attr.GetType(), type);
                     if (attr is InvokeAttribute invoke)
                     {
                         this.invokes[invoke.Type] = Activator.CreateInstance(type, true);
@@ -180,20 +176,12 @@ namespace ET
                 if (typeof(ISystem).IsAssignableFrom(type))
                 {
                     ISystem system = (ISystem)Activator.CreateInstance(type, true);
-                    if (!this.systems.TryGetValue(system.Type, out List<ISystem> list))
-                    {
-                        this.systems[system.Type] = list = new List<ISystem>();
-                    }
-                    list.Add(system);
+                    this.systems.AddToList(system.Type, system);
                 }
                 if (typeof(IEvent).IsAssignableFrom(type) && type.GetCustomAttribute<EventAttribute>() != null)
                 {
                     IEvent e = (IEvent)Activator.CreateInstance(type, true);
-                    if (!this.events.TryGetValue(e.Type, out List<IEvent> list))
-                    {
-                        this.events[e.Type] = list = new List<IEvent>();
-                    }
-                    list.Add(e);
+                    this.events.AddToList(e.Type, e);
                 }
             }
         }

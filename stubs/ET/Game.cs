@@ -190,6 +190,19 @@ namespace ET
         public static T RandomArray<T>(this T[] array) => array[Random.Shared.Next(array.Length)];
     }
 
+    public static class DictionaryHelper
+    {
+        /// <summary>Adds the value to the key's list, making the list on first use.</summary>
+        public static void AddToList<K, V>(this Dictionary<K, List<V>> dictionary, K key, V value)
+        {
+            if (!dictionary.TryGetValue(key, out List<V> list))
+            {
+                dictionary[key] = list = new List<V>();
+            }
+            list.Add(value);
+        }
+    }
+
     public static class NetworkHelper
     {
         public static IPEndPoint ToIPEndPoint(string address)
