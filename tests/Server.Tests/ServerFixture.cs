@@ -148,10 +148,13 @@ namespace Server.Tests
         public JArray WaitCall(string operation, int from, Func<JArray, bool> match = null)
         {
             JArray found = null;
-            ServerFixture.Wait(() => (found = this.Lines(operation + " [", from).Select(l => JArray.Parse(l[(operation.Length + 1)..]))
-                    .FirstOrDefault(a => match == null || match(a))) != null);
+            ServerFixture.Wait(() => (found = this.Calls(operation, from).FirstOrDefault(a => match == null || match(a))) != null);
             return found;
         }
+
+        /// <summary>The args of every call "operation [args]" printed at or after index from.</summary>
+        public List<JArray> Calls(string operation, int from) =>
+                this.Lines(operation + " [", from).Select(l => JArray.Parse(l[(operation.Length + 1)..])).ToList();
 
         public List<string> Lines(string text, int from = 0)
         {

@@ -89,8 +89,8 @@ namespace Server.Tests
             Assert.Equal(200004, client.Call<G2C_AddUnitsToMap>(new C2G_AddUnitsToMap { UnitId = 0 }).Error);
             Assert.Equal(200004, client.Call<G2C_AddUnitsToMap>(new C2G_AddUnitsToMap { UnitId = 101, Force = 4 }).Error);
             Assert.Equal(0, client.Call<G2C_AddUnitsToMap>(new C2G_AddUnitsToMap { UnitId = 111, Force = 3, X = 5, Y = 6 }).Error);
-            JArray add = this.battle.WaitCall("addUnits", mark, a => (string)a[0] == map.Id.ToString());
-            Assert.Equal((111, 3), ((int)JArray.Parse((string)add[1])[0]["id"], (int)JArray.Parse((string)add[1])[0]["force"]));
+            JToken added = JArray.Parse((string)this.battle.WaitCall("addUnits", mark, a => (string)a[0] == map.Id.ToString())[1])[0];
+            Assert.Equal((111, 3), ((int)added["id"], (int)added["force"]));
             Struct.UnitPlayerData unit = ServerFixture.OnMain(() => map.UnitPlayers.Values.Single());
             Assert.True(unit.ObjId >= 1000);
         }

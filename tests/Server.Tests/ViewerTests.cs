@@ -35,8 +35,8 @@ namespace Server.Tests
         private List<(string, string)> Notified(Map map, int mark, int count)
         {
             List<JObject> found = null;
-            ServerFixture.Wait(() => (found = this.battle.Lines("notifyBattleServer [", mark).Select(l => JArray.Parse(l["notifyBattleServer ".Length..]))
-                    .Where(a => (string)a[0] == map.Id.ToString()).Select(a => JObject.Parse((string)a[2])).ToList()).Count >= count);
+            ServerFixture.Wait(() => (found = this.battle.Calls("notifyBattleServer", mark).Where(a => (string)a[0] == map.Id.ToString())
+                    .Select(a => JObject.Parse((string)a[2])).ToList()).Count >= count);
             return found.Select(j => ((string)j["message"], (string)j["TriggerUnits"])).ToList();
         }
 
