@@ -27,13 +27,15 @@ namespace ET.Server
 				return;
 			}
 			
-			// 测试指令
-			if (request.Message.StartsWith("test:"))
+			// 测试指令, 仅开发模式(--Develop=1)可用, 否则同其他文本转发给battle服
+			if (Options.Instance.Develop == 1 && request.Message.StartsWith("test:"))
 			{
 				Map map = player.Map;
 				if (map == null || map.UnitPlayers == null)
 				{
 					Log.Debug("map not exist, abort cmd");
+					response.Error = ErrorCore.ERR_MapNotFind;
+					reply();
 					return;
 				}
 				
@@ -56,7 +58,12 @@ namespace ET.Server
 					break;
 				}
 
-				int num = int.Parse(request.Message.Substring(5));
+				if (!int.TryParse(request.Message.Substring(5), out int num))
+				{
+					response.Error = ErrorCore.ERR_Param;
+					reply();
+					return;
+				}
 				if (num == 8)
 				{
 					string openId = $"xx";
@@ -79,6 +86,7 @@ namespace ET.Server
 				if (unitData.Length == 0)
 				{
 					Log.Debug("Player count == 0, abort cmd");
+					reply();
 					return;
 				}
 				
@@ -105,6 +113,7 @@ namespace ET.Server
 					
 					MessageHelper.SendActor(all, new R2G_LiveGift() {OpenId = playerData.OpenId, RoomId = roomId, NickName = playerData.Name, Url = playerData.Url, GiftId = giftIds[num - 1], GiftNum = giftNum, GiftValue = giftValues[num - 1] * giftNum});
 				}
+				reply();
 				return;
 			}
 			

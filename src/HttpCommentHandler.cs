@@ -57,7 +57,7 @@ namespace ET.Server
 
             // This is an ordinal string comparison. Any mismatch drops the request with a warning.
             string? res = HttpHelper.Signature(dict, body, "YOUR_DOUYIN_SECRET");
-            if (!xSignature.Equals(res))
+            if (xSignature != res)
             {
                 Log.Warning($"抖音推送数据http回调 验签数据不合法 xsignature={xSignature}, res={res}");
                 return;

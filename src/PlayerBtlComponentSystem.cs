@@ -18,6 +18,7 @@ namespace ET.Server
                 {
                     Log.Warning(
                         $"PlayerBtlComponentSystem 玩家职业信息为空: playerId={PlayerSystem.GetId(player)}, 职业={PlayerSystem.GetPro(player)}");
+                    return;
                 }
 
                 CalProLvlData(self);
@@ -34,7 +35,7 @@ namespace ET.Server
 
         /// <summary>
         /// These are base attributes from the character config. CharacterProp must be non-null
-        /// here; Awake only logs when it is null and then calls this anyway, which would throw.
+        /// here; Awake logs and returns before calling this when it is null.
         /// </summary>
         public static void CalProLvlData(this PlayerBtlComponent self)
         {

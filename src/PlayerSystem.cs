@@ -157,7 +157,7 @@ namespace ET.Server
             var playerReady = self.GetComponent<PlayerTempDataComponent>().MapData.ready;
             if (playerReady)
             {
-                Log.Warning($"$OnEndEnterScene跳过 : playerId={GetId(self)}, 玩家场景:{self.Map.MapId}, 进入场景："+(self.Map?.MapId ??-1));
+                Log.Warning($"$OnEndEnterScene跳过 : playerId={GetId(self)}, 玩家场景:{self.Map?.MapId}, 进入场景："+(self.Map?.MapId ??-1));
                 return;
             }
 
@@ -203,9 +203,8 @@ namespace ET.Server
         }
 
         /// <summary>
-        /// IncludeFields is needed because ToJson4BattleServerSkills and
-        /// ToJson4BattleServerTempData may be fields; without it System.Text.Json skips fields and
-        /// the JSON loses them.
+        /// IncludeFields is needed because ToJson4BattleServerSkills may be a field; without it
+        /// System.Text.Json skips fields and the JSON loses them.
         /// </summary>
         public static string ToJSON4EnterScene(this WNPlayer self, Map map)
         {
@@ -223,7 +222,7 @@ namespace ET.Server
                 ownerId = self.GetId().ToString(),
                 id = self.BasicProp.TemplateId,
                 sealStatus = false,
-                tempData = self.GetComponent<PlayerTempDataComponent>().ToJson4BattleServerTempData,
+                tempData = self.GetComponent<PlayerTempDataComponent>().GetBattleServerTempData(),
                 bfPositon = new { x = 0, y = 0, z = 1 },
                 openSystemId = 0,
                 protectTime = new { value = 3 },

@@ -44,7 +44,7 @@ namespace ET.Server
         /// hp falls back to the total Hp influence when the stored hp is 0 or below, for example
         /// after death or before any sync.
         /// </summary>
-        private static Dictionary<string, object> GetBattleServerTempData(this PlayerTempDataComponent self)
+        public static Dictionary<string, object> GetBattleServerTempData(this PlayerTempDataComponent self)
         {
             var result = new Dictionary<string, object>();
             result.Add("x", self.MapData.x);
@@ -77,8 +77,8 @@ namespace ET.Server
                 self.MapData.hp = 999999;
                 self.MapData.mp = 999999;
 
-                // The dictionary is built once here, so later changes to MapData do not show up in
-                // ToJson4BattleServerTempData.
+                // The dictionary is built once here; ToJSON4EnterScene builds it again from the
+                // current MapData.
                 self.ToJson4BattleServerTempData = self.GetBattleServerTempData();
             }
         }

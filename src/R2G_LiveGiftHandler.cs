@@ -162,7 +162,7 @@ namespace ET.Server
                             MapSystem.AddContributeValue(map, request.OpenId, 520);
                             break;
                         default:
-                            break;
+                            continue;
                     }
 
                     //发送给战斗服

@@ -52,7 +52,6 @@ namespace ET.Server
                     room.SyncPlayerHistoryData(userPlayer);
                     room.PlayerLeaveRequest(userPlayer, false);
                     room.RemovePlayer(userPlayer, false);
-                    self.DomainScene().GetComponent<GamePlayerComponent>().Remove(userPlayer.GetId());
 
                     // The room is always destroyed once this player leaves, whether or not others
                     // remain in it.
@@ -61,8 +60,8 @@ namespace ET.Server
                     gameMapComponent.Remove(room.Id, room.RoomId);
                     room.Dispose();
                 }
-                // When the player has no map, it stays in GamePlayerComponent even though it is
-                // disposed here.
+                // With or without a map, the disposed player leaves GamePlayerComponent.
+                self.DomainScene().GetComponent<GamePlayerComponent>().Remove(userPlayer.GetId());
                 userPlayer.Dispose();
             }
         }

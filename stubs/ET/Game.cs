@@ -51,6 +51,9 @@ namespace ET
 
         [Option("Console", Required = false, Default = 0)]
         public int Console { get; set; }
+
+        [Option("Develop", Required = false, Default = 0)]
+        public int Develop { get; set; }
     }
 
     /// <summary>Continuations posted from any thread run on the main thread's loop.</summary>
@@ -229,7 +232,7 @@ namespace ET
         /// <summary>Starts this same program as the server process processId, in the current directory.</summary>
         public static Process StartProcess(int processId, int createScenes = 0)
         {
-            string arguments = $"Server.dll --AppType=Server --Process={processId} --StartConfig={Options.Instance.StartConfig} --CreateScenes={createScenes}";
+            string arguments = $"Server.dll --AppType=Server --Process={processId} --StartConfig={Options.Instance.StartConfig} --CreateScenes={createScenes} --Develop={Options.Instance.Develop}";
             Log.Info($"watcher start process: dotnet {arguments}");
             return Process.Start(new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false });
         }

@@ -103,10 +103,11 @@ namespace Server.Tests
             JArray comments = new(Entry("c1", ("content", " 1 ")), Entry("c2", ("content", "2")), Entry("c3", ("content", "3")));
             Assert.Equal(0, (int)JObject.Parse(Callback(roomId, "live_comment", comments))["Error"]);
             ServerFixture.Wait(() => ServerFixture.OnMain(() => map.UnitPlayers.Count) == 3);
-            Assert.Equal(0, (int)JObject.Parse(Callback(roomId, "live_gift", new JArray(Entry("c1", ("sec_gift_id", DouyinItem.GiftHash.Keys.ElementAt(3)), ("gift_num", 1), ("gift_value", 99)))))["Error"]);
-            Assert.Equal(4, client.Wait<G2C_GiftInfoPush>().GiftType);
-            Assert.Equal(0, (int)JObject.Parse(Callback(roomId, "live_like", new JArray(Entry("c2", ("like_num", 7)), Entry("c3", ("like_num", 5)))))["Error"]);
-            client.Wait<G2C_LikeInfoPush>(p => p.TotalNum == 12);
+            JArray gifts = new(new[] { "c1", "c2", "c3" }.Select(c => Entry(c, ("sec_gift_id", DouyinItem.GiftHash.Keys.ElementAt(3)), ("gift_num", 1), ("gift_value", 99))));
+            Assert.Equal(0, (int)JObject.Parse(Callback(roomId, "live_gift", gifts))["Error"]);
+            ServerFixture.Wait(() => client.All<G2C_GiftInfoPush>().Count(p => p.GiftType == 4) == 3);
+            Assert.Equal(0, (int)JObject.Parse(Callback(roomId, "live_like", new JArray(Entry("c1", ("like_num", 1)), Entry("c2", ("like_num", 7)), Entry("c3", ("like_num", 5)))))["Error"]);
+            client.Wait<G2C_LikeInfoPush>(p => p.TotalNum == 13);
 
             JArray more = new(Entry("c9", ("content", "4")));
             Assert.Equal("", Callback(roomId, "live_comment", more, rightSignature: false));

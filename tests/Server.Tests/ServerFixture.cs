@@ -10,7 +10,7 @@ namespace Server.Tests
 {
     /// <summary>
     /// The battle and live platform stand-ins run as processes from Bin/; the server runs in this process from the
-    /// Localhost table, as `dotnet Server.dll --AppType=Server --Process=1 --StartConfig=StartConfig/Localhost` would.
+    /// Localhost table, as `dotnet Server.dll --AppType=Server --Process=1 --StartConfig=StartConfig/Localhost --Develop=1` would.
     /// </summary>
     public class ServerFixture : IDisposable
     {
@@ -34,7 +34,7 @@ namespace Server.Tests
             this.Battle = new StandIn("BattleServer.dll");
             this.Douyin.WaitLine("listening");
             this.Battle.WaitLine("listening");
-            new Thread(() => Entry.Start(typeof(ET.Program).Assembly, new[] { "--AppType=Server", "--Process=1", "--StartConfig=StartConfig/Localhost" })) { IsBackground = true }.Start();
+            new Thread(() => Entry.Start(typeof(ET.Program).Assembly, new[] { "--AppType=Server", "--Process=1", "--StartConfig=StartConfig/Localhost", "--Develop=1" })) { IsBackground = true }.Start();
             Wait(() => GameScene?.GetComponent<FastStreamComponent>() != null);
         }
 

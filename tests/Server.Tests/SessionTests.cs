@@ -73,6 +73,7 @@ namespace Server.Tests
             Assert.Equal(new[] { 101, 102, 103 }, data["skillOb"].Select(s => (int)s["id"]));
             Assert.Equal($"主播-{playerId}", (string)data["basic"]["name"]);
             Assert.Equal(999999, (int)data["tempData"]["hp"]);
+            Assert.Equal((0f, 0f), ((float)data["tempData"]["x"], (float)data["tempData"]["y"]));
         }
 
         [Fact]
@@ -129,6 +130,17 @@ namespace Server.Tests
             JArray notify = this.battle.WaitCall("notifyBattleServer", mark, a => (string)a[0] == map.Id.ToString());
             Assert.Equal("TriggerEventR2B", (string)notify[1]);
             Assert.Equal("boss come", (string)JObject.Parse((string)notify[2])["message"]);
+            Options.Instance.Develop = 0;
+            try
+            {
+                Assert.Equal(0, client.Call<G2C_BattleNotify>(new C2G_BattleNotify { Message = "test:8" }).Error);
+                this.battle.WaitCall("notifyBattleServer", mark, a => (string)a[0] == map.Id.ToString() && a[2].ToString().Contains("test:8"));
+                Assert.Empty(ServerFixture.OnMain(() => map.UnitPlayers.Values.ToList()));
+            }
+            finally
+            {
+                Options.Instance.Develop = 1;
+            }
         }
 
         [Fact]
@@ -145,6 +157,14 @@ namespace Server.Tests
             ServerFixture.Wait(() => map.IsDisposed && player.IsDisposed);
             Assert.Null(ServerFixture.OnMain(() => GameMapComponent.Instance.GetMapByRoomId(playerId)));
             Assert.Empty(this.battle.Lines("unknown zone", mark));
+
+            (client, playerId, map) = Bound();
+            this.battle.Send($"areaEvent {{\"instanceId\":{map.Id},\"eventName\":\"gameOver\"}}");
+            ServerFixture.Wait(() => map.IsDisposed);
+            player = ServerFixture.OnMain(() => ServerFixture.GameScene.GetComponent<GamePlayerComponent>().Get(playerId));
+            client.Dispose();
+            ServerFixture.Wait(() => player.IsDisposed);
+            Assert.Null(ServerFixture.OnMain(() => ServerFixture.GameScene.GetComponent<GamePlayerComponent>().Get(playerId)));
         }
     }
 }
