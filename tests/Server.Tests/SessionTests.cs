@@ -159,9 +159,9 @@ namespace Server.Tests
             Assert.Empty(this.battle.Lines("unknown zone", mark));
 
             (client, playerId, map) = Bound();
+            player = map.Player;
             this.battle.Send($"areaEvent {{\"instanceId\":{map.Id},\"eventName\":\"gameOver\"}}");
             ServerFixture.Wait(() => map.IsDisposed);
-            player = ServerFixture.OnMain(() => ServerFixture.GameScene.GetComponent<GamePlayerComponent>().Get(playerId));
             client.Dispose();
             ServerFixture.Wait(() => player.IsDisposed);
             Assert.Null(ServerFixture.OnMain(() => ServerFixture.GameScene.GetComponent<GamePlayerComponent>().Get(playerId)));
