@@ -50,11 +50,11 @@ namespace ET.Server
 					}
 				}
 
-				long all = 0;
-				List<StartSceneConfig> allRobots = RealmGateAddressHelper.GetAllGame(1);
-				foreach (StartSceneConfig config in allRobots.Where(config => config != null && config.Id == 10001))
+				long gateInstanceId = 0;
+				List<StartSceneConfig> gates = RealmGateAddressHelper.GetAllGame(1);
+				foreach (StartSceneConfig config in gates.Where(config => config != null && config.Id == 10001))
 				{
-					all = config.InstanceId;
+					gateInstanceId = config.InstanceId;
 					break;
 				}
 
@@ -79,7 +79,7 @@ namespace ET.Server
 					string nickName = GetRandomPlayerName();
 					string url = GetRandomUrl();
 					string[] comments = {"1", "2", "3", "4"};
-					MessageHelper.SendActor(all, new R2G_LiveComment() {OpenId = openId, Url = url, RoomId = roomId, NickName = nickName, Content = comments.RandomArray()});
+					MessageHelper.SendActor(gateInstanceId, new R2G_LiveComment() {OpenId = openId, Url = url, RoomId = roomId, NickName = nickName, Content = comments.RandomArray()});
 				}
 				
 				UnitPlayerData[] unitData = map.UnitPlayers.Values.ToArray();
@@ -94,7 +94,7 @@ namespace ET.Server
 				UnitPlayerData playerData = unitData[random.Next(unitData.Length)];
 				if (num == 7)
 				{
-					MessageHelper.SendActor(all, new R2G_LiveLike() {OpenId = playerData.OpenId, RoomId = roomId, NickName = playerData.Name, Url = playerData.Url, Likes = 30});
+					MessageHelper.SendActor(gateInstanceId, new R2G_LiveLike() {OpenId = playerData.OpenId, RoomId = roomId, NickName = playerData.Name, Url = playerData.Url, Likes = 30});
 				}
 				else if (num is >= 1 and <= 6)
 				{
@@ -111,7 +111,7 @@ namespace ET.Server
 							break;
 					}
 					
-					MessageHelper.SendActor(all, new R2G_LiveGift() {OpenId = playerData.OpenId, RoomId = roomId, NickName = playerData.Name, Url = playerData.Url, GiftId = giftIds[num - 1], GiftNum = giftNum, GiftValue = giftValues[num - 1] * giftNum});
+					MessageHelper.SendActor(gateInstanceId, new R2G_LiveGift() {OpenId = playerData.OpenId, RoomId = roomId, NickName = playerData.Name, Url = playerData.Url, GiftId = giftIds[num - 1], GiftNum = giftNum, GiftValue = giftValues[num - 1] * giftNum});
 				}
 				reply();
 				return;

@@ -26,7 +26,7 @@ namespace ET.Server
         }
 
         //更新
-        public class MapDouyinLiveCommentEventComponentU : UpdateSystem<MapDouyinLiveCommentComponent>
+        public class MapDouyinLiveCommentEventComponentUpdateSystem : UpdateSystem<MapDouyinLiveCommentComponent>
         {
             protected override void Update(MapDouyinLiveCommentComponent self)
             {

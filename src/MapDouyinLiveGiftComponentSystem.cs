@@ -180,9 +180,9 @@ namespace ET.Server
             protected override void Update(MapDouyinLiveGiftComponent self)
             {
                 var player = self.GetParent<Map>().Player;
-                var isToken = player.GetComponent<PlayerDataComponent>().Data.TokenIsNull;
+                var tokenIsNull = player.GetComponent<PlayerDataComponent>().Data.TokenIsNull;
                 // Polling is skipped while the player has no token, since every request needs one.
-                if (isToken)
+                if (tokenIsNull)
                 {
                     return;
                 }

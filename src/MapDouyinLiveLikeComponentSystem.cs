@@ -167,8 +167,8 @@ namespace ET.Server
             protected override void Update(MapDouyinLiveLikeComponent self)
             {
                 var player = self.GetParent<Map>().Player;
-                var isToken = player.GetComponent<PlayerDataComponent>().Data.TokenIsNull;
-                if (isToken)
+                var tokenIsNull = player.GetComponent<PlayerDataComponent>().Data.TokenIsNull;
+                if (tokenIsNull)
                 {
                     return;
                 }

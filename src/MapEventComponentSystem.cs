@@ -19,7 +19,7 @@ namespace ET.Server
             // Indexing strArr[1] assumes every message contains a colon. A message without one
             // throws IndexOutOfRangeException.
             var strArr = message.Split(":");
-            var scene = self.GetParent<Map>();
+            var map = self.GetParent<Map>();
             switch (strArr[0])
             {
                 //兵DEAD
@@ -30,8 +30,8 @@ namespace ET.Server
                         Log.Debug($"塔1死亡事件...");
                         // CurBattleIndex is set before the transfer so that units move to the next
                         // tower in order. Tower1 maps to 1 and Tower2 maps to 2.
-                        scene.CurBattleIndex = 1;
-                        MapSystem.TransferUnitsToNewTower(scene);
+                        map.CurBattleIndex = 1;
+                        MapSystem.TransferUnitsToNewTower(map);
                         break;
                     }
 
@@ -39,8 +39,8 @@ namespace ET.Server
                     if ("Tower2".Equals(strArr[1]))
                     {
                         Log.Debug($"塔2死亡事件...");
-                        scene.CurBattleIndex = 2;
-                        MapSystem.TransferUnitsToNewTower(scene);
+                        map.CurBattleIndex = 2;
+                        MapSystem.TransferUnitsToNewTower(map);
                         break;
                     }
 
@@ -58,15 +58,15 @@ namespace ET.Server
                         //1-3 战斗动画临时塔id
                         if (objId > 0 && objId != 1 && objId != 2 && objId != 3)
                         {
-                            var unitPlayerData = MapSystem.GetUnitPlayerByObjId(scene, objId);
+                            var unitPlayerData = MapSystem.GetUnitPlayerByObjId(map, objId);
                             if (unitPlayerData != null)
                             {
                                 unitPlayerData.DeadState = 1;
                                 // The Exists check keeps DeadUnitPlayer free of duplicates when
                                 // the same death is reported twice.
-                                if (!scene.DeadUnitPlayer.Exists(o => o == unitPlayerData.ObjId))
+                                if (!map.DeadUnitPlayer.Exists(o => o == unitPlayerData.ObjId))
                                 {
-                                    scene.DeadUnitPlayer.Add(unitPlayerData.ObjId);
+                                    map.DeadUnitPlayer.Add(unitPlayerData.ObjId);
                                 }
                             }
                         }
@@ -79,13 +79,13 @@ namespace ET.Server
                     var id = int.Parse(strArr[1]);
                     if (id > 0)
                     {
-                        var unitPlayerData = MapSystem.GetUnitPlayerByObjId(scene, id);
+                        var unitPlayerData = MapSystem.GetUnitPlayerByObjId(map, id);
                         if (unitPlayerData != null)
                         {
                             unitPlayerData.DeadState = 0;
-                            if (scene.DeadUnitPlayer.Exists(o => o == unitPlayerData.ObjId))
+                            if (map.DeadUnitPlayer.Exists(o => o == unitPlayerData.ObjId))
                             {
-                                scene.DeadUnitPlayer.Remove(unitPlayerData.ObjId);
+                                map.DeadUnitPlayer.Remove(unitPlayerData.ObjId);
                             }
                         }
                     }

@@ -150,13 +150,13 @@ namespace ET.Server
                 // remote payload never carries them. On failure no local map is made.
                 areaSvrData.Add("instanceId", instanceId);
                 areaSvrData.Add("areaId", areaId);
-                return CreaLocalMap(player, prop, areaSvrData, instanceId, areaId, $"bs-{ConstGame.GameServerId}");
+                return CreateLocalMap(player, prop, areaSvrData, instanceId, areaId, $"bs-{ConstGame.GameServerId}");
             }
             Log.Warning($"createZoneRequest resCode={createRes}, mapID={prop.Id}, playerId={player.GetId()}");
             return null;
         }
         
-        public static Map CreaLocalMap(WNPlayer player, MapConfig prop, JObject data, long instanceId, int mapId, string bsServerId) {
+        public static Map CreateLocalMap(WNPlayer player, MapConfig prop, JObject data, long instanceId, int mapId, string bsServerId) {
             Scene scene = player.DomainScene();
             // The map is keyed by instanceId, bound to its battle server, then registered by
             // RoomId so GetMapByRoomId can find it.

@@ -18,8 +18,8 @@ namespace ET.Server
         /// </summary>
         private static void AddContributeValue(this MapRankComponent self)
         {
-            var scene = self.GetParent<Map>();
-            foreach(var unitPlayerData in scene.UnitPlayers.Values)
+            var map = self.GetParent<Map>();
+            foreach(var unitPlayerData in map.UnitPlayers.Values)
             {
                 //玩家倒地不计算贡献
                 if (unitPlayerData.DeadState == 1)
@@ -33,23 +33,23 @@ namespace ET.Server
                     3 => 3,
                     _ => 0
                 };
-                MapSystem.AddContributeValue(scene,unitPlayerData.OpenId,value);
+                MapSystem.AddContributeValue(map,unitPlayerData.OpenId,value);
             }
         }
       
         private static void Sort(this MapRankComponent self)
         {
-            var scene = self.GetParent<Map>();
-            var postMessages = scene.UnitPlayers.Values.Where(unitPlayer => unitPlayer != null).ToList();
-            if (postMessages != null && postMessages.Count > 0)
+            var map = self.GetParent<Map>();
+            var unitPlayers = map.UnitPlayers.Values.Where(unitPlayer => unitPlayer != null).ToList();
+            if (unitPlayers != null && unitPlayers.Count > 0)
             {
-                postMessages.Sort((r1,r2) => r2.ContributeValue.CompareTo(r1.ContributeValue));
+                unitPlayers.Sort((r1,r2) => r2.ContributeValue.CompareTo(r1.ContributeValue));
             }
             int ranking = 1;
             List<RankInfo> infoList = new List<RankInfo>();
             // ranking starts at 1 and increments inside the loop, so TakeWhile stops after 3
             // entries.
-            foreach (var unitPlayerData in postMessages.TakeWhile(unitPlayerData => ranking <= 3))
+            foreach (var unitPlayerData in unitPlayers.TakeWhile(unitPlayerData => ranking <= 3))
             {
                 RankInfo rankInfo = new RankInfo();
                 rankInfo.Name = unitPlayerData.Name;
@@ -65,9 +65,9 @@ namespace ET.Server
             {
                 return;
             }
-            if (scene.Player != null)
+            if (map.Player != null)
             {
-                MessageHelper.SendToClient(scene.Player,new G2C_RankNotify() { InfoList = infoList});
+                MessageHelper.SendToClient(map.Player,new G2C_RankNotify() { InfoList = infoList});
                 // The last sent list is stored only when it was actually sent. Without a player,
                 // the next tick compares against the old list again.
                 self.LastInfoListProto = infoList;
@@ -106,16 +106,16 @@ namespace ET.Server
         /// </summary>
         public static void OnGameOver(this MapRankComponent self)
         {
-            var scene = self.GetParent<Map>();
-            var postMessages = scene.UnitPlayers.Values.Where(unitPlayer => unitPlayer != null).ToList();
-            if (postMessages != null && postMessages.Count > 0)
+            var map = self.GetParent<Map>();
+            var unitPlayers = map.UnitPlayers.Values.Where(unitPlayer => unitPlayer != null).ToList();
+            if (unitPlayers != null && unitPlayers.Count > 0)
             {
-                postMessages.Sort((r1,r2) => r2.ContributeValue.CompareTo(r1.ContributeValue));
+                unitPlayers.Sort((r1,r2) => r2.ContributeValue.CompareTo(r1.ContributeValue));
             }
             int ranking = 1;
             List<RankInfo> infoList = new List<RankInfo>();
             // TakeWhile stops at 50 because ranking increments inside the loop.
-            foreach (var unitPlayerData in postMessages.TakeWhile(unitPlayerData => ranking <= 50))
+            foreach (var unitPlayerData in unitPlayers.TakeWhile(unitPlayerData => ranking <= 50))
             {
                 RankInfo rankInfo = new RankInfo();
                 rankInfo.Name = unitPlayerData.Name;
@@ -126,9 +126,9 @@ namespace ET.Server
                 ranking++;
             }
 
-            if (scene.Player != null)
+            if (map.Player != null)
             {
-                MessageHelper.SendToClient(scene.Player,new G2C_RankNotify() { InfoList = infoList});
+                MessageHelper.SendToClient(map.Player,new G2C_RankNotify() { InfoList = infoList});
             }
         }
         public class MapRankComponentAwakeSystem : AwakeSystem<MapRankComponent>

@@ -41,7 +41,7 @@ namespace ET.Server
                 self.DeadUnitPlayer = new List<int>();
                 // This must run before any unit placement: GetRandomPlayerPos indexes
                 // ConstPositions by CurBattleIndex.
-                self.InitSth();
+                self.InitConstPositions();
 
                 self.AddComponent<MapEventComponent>();
                 self.AddComponent<MapRankComponent>();
@@ -66,7 +66,7 @@ namespace ET.Server
             }
         }
 
-        private static void InitSth(this Map self)
+        private static void InitConstPositions(this Map self)
         {
             // There are three towers with 40 preset (x, y) spawn points each, handed out in row
             // order. A rectangular array forces every tower to have the same number of points.
@@ -128,7 +128,7 @@ namespace ET.Server
             self.DeadUnitPlayer.Clear();
             self.IsGameOver = false;
             self.CurBattleIndex = 0;
-            self.InitSth();
+            self.InitConstPositions();
         }
 
         public static ZoneManagerPrx GetZoneManager(this Map self)

@@ -3,7 +3,7 @@ namespace ET.Server
     [FriendOf(typeof(PlayerDataComponent))]
     public static class PlayerDataComponentSystem
     {
-        public class PlayerDataComponentaAwakeSystem : AwakeSystem<PlayerDataComponent, PlayerInfo>
+        public class PlayerDataComponentAwakeSystem : AwakeSystem<PlayerDataComponent, PlayerInfo>
         {
             /// <summary>
             /// Keeps the given PlayerInfo as Data; the component has no other setup.

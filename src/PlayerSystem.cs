@@ -181,7 +181,7 @@ namespace ET.Server
         /// Most fields are fixed values; only name, pro, level, sex and uuid come from the player.
         /// Both serverId and logicServerId use ConstGame.GameServerId.
         /// </summary>
-        private static Dictionary<string, object> GetBattlerServerBasic(this WNPlayer self)
+        private static Dictionary<string, object> GetBattleServerBasic(this WNPlayer self)
         {
             var result = new Dictionary<string, object>();
             result.Add("name", self.GetName());
@@ -217,7 +217,7 @@ namespace ET.Server
                 petOb = new { },
                 autoBattle = false,
                 magicRingOb = new { },
-                basic = self.GetBattlerServerBasic(),
+                basic = self.GetBattleServerBasic(),
                 logicServerId = $"bs-{ConstGame.GameServerId}", // 后续用于发送消息回去的逻辑服务器
                 ownerId = self.GetId().ToString(),
                 id = self.BasicProp.TemplateId,
