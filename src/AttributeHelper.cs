@@ -26,7 +26,7 @@ namespace ET.Server
                 try
                 {
                     // 累加数据
-                    var value = (dest.TryGetValue(item.Key, out var oldValue) ? dest[item.Key] : 0) + item.Value;
+                    var value = (dest.TryGetValue(item.Key, out var oldValue) ? oldValue : 0) + item.Value;
                     dest[item.Key] = value;
                 }       
                 catch (Exception e)

@@ -33,7 +33,7 @@ namespace ET.Server
             protected override void Destroy(BattleIceAgentComponent self)
             {
                 Log.Info("Ice component destroyed");
-                ((System.IDisposable)Ice.Application.communicator()).Dispose();
+                Ice.Application.communicator().Dispose();
             }
         }
 

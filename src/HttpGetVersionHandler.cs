@@ -11,7 +11,7 @@ namespace ET.Server
             // Reads from zone 1's database and uses the first record with Version above 0.
             List<VersionInfo>? versionInfos = await DBManagerComponent.Instance.GetZoneDB(1).Query<VersionInfo>(d => d.Version > 0);
             VersionInfo info;
-            if (versionInfos != null && (versionInfos != null && versionInfos.Count > 0))
+            if (versionInfos != null && versionInfos.Count > 0)
             {
                 info = versionInfos[0];
             }

@@ -88,9 +88,8 @@ namespace ET.Server
             // A map already bound to the player's room is reused, and reset first if its game is
             // over. Otherwise a new map of area 10098 is created and the player is moved in. A
             // failure at either step returns null.
-            Map map = null;
             GameMapComponent mapManager = player.DomainScene().GetComponent<GameMapComponent>();
-            map = mapManager.GetMapByRoomId(player.GetRoomId());
+            Map map = mapManager.GetMapByRoomId(player.GetRoomId());
             if (map != null)
             {
                 if (map.IsGameOver()) {

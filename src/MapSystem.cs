@@ -265,7 +265,7 @@ namespace ET.Server
         /// </summary>
         private static async ETTask<int> AddUnits(this Map self, List<Struct.MonsterUnit> data, bool needReturn)
         {
-            if (!(data.Count > 0))
+            if (data.Count <= 0)
             {
                 return 0;
             }
@@ -430,8 +430,7 @@ namespace ET.Server
         //抖音ak
         public static string GetDouyinAccessToken(this Map self)
         {
-            var accessToken = self.DomainScene().GetComponent<GameDouyinComponent>().AccessToken;
-            return accessToken;
+            return self.DomainScene().GetComponent<GameDouyinComponent>().AccessToken;
         }
 
         /// <summary>
@@ -483,8 +482,7 @@ namespace ET.Server
             }
 
             // Y is subtracted, so positive angles point toward decreasing map Y.
-            var pos_ = new Vector2(constPos.X + (float)(x * Math.Cos(rad)), constPos.Y - (float)(x * Math.Sin(rad)));
-            return pos_;
+            return new Vector2(constPos.X + (float)(x * Math.Cos(rad)), constPos.Y - (float)(x * Math.Sin(rad)));
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace ET.Server
             // _InitSpeed × 0.5. The computed speed replaces the "MoveSpeed" entry added above.
             var moveSpeed = addInflus.TryGetValue(PlayerBtlData.MoveSpeed.ToString(), out var value) ? value : 0f;
             var initSpeed =
-                self.CharacterProp._InitSpeed * (moveSpeed / (float)self.Tenthousand);
+                self.CharacterProp._InitSpeed * (moveSpeed / self.Tenthousand);
             addInflus["MoveSpeed"] = initSpeed;
 
             return addInflus;

@@ -229,8 +229,7 @@ namespace ET.Server
             };
             // The anonymous type's property names become the JSON keys, so renaming one (even the
             // spelling of bfPositon) changes what the battle server receives.
-            var result = JsonSerializer.Serialize(props, new JsonSerializerOptions { IncludeFields = true });
-            return result;
+            return JsonSerializer.Serialize(props, new JsonSerializerOptions { IncludeFields = true });
         }
         
         #endregion

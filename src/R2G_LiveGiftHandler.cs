@@ -114,9 +114,7 @@ namespace ET.Server
             {
                 for(int index = 0; index < request.GiftNum; index++)
                 {
-                    string reviveType = request.GiftId;
-
-                    switch (reviveType)
+                    switch (request.GiftId)
                     {
                         //再来一局
                         case "PJ0FFeaDzXUreuUBZH6Hs+b56Jh0tQjrq0bIrrlZmv13GSAL9Q1hf59fjGk=":
