@@ -27,17 +27,17 @@ namespace ET.Server
             if (player == null)
             {
                 Log.Debug("操作错误, player is null");
-                response.Error = 200003;
+                response.Error = ErrorCore.ERR_PlayerNotFind;
                 reply();
                 return;
             }
 
-            // UnitId must be positive and Force must be 0 to 3. Error 200004 marks bad parameters;
-            // 200003 marks a session without a player.
+            // UnitId must be positive and Force must be 0 to 3. ERR_Param marks bad parameters;
+            // ERR_PlayerNotFind marks a session without a player.
             if (request.UnitId <= 0 || request.Force < 0 || request.Force > 3)
             {
                 Log.Debug($"参数错误...unitId={request.UnitId}, force={request.Force}");
-                response.Error = 200004;
+                response.Error = ErrorCore.ERR_Param;
                 reply();
                 return;
             }

@@ -115,7 +115,7 @@ namespace ET.Server
             //}]
             Log.Debug("收到抖音推送评论消息 LiveComment");
             // The body is a JSON array of comments, processed in order. The first invalid entry
-            // replies with error 200004 and skips all later entries.
+            // replies with ERR_Param and skips all later entries.
             JArray jArray = JArray.Parse(bodyStr);
             foreach (var token in jArray)
             {
@@ -132,7 +132,7 @@ namespace ET.Server
                 // a single space, as in the sample, passes this check.
                 if (string.IsNullOrEmpty(openId) || roomId <= 0)
                 {
-                    response.Error = 200004;
+                    response.Error = ErrorCore.ERR_Param;
                     response.Message = "参数错误";
                     HttpHelper.Response(context, response);
                     return;
@@ -180,7 +180,7 @@ namespace ET.Server
             //}]
             Log.Debug("收到抖音推送礼物消息 LiveGift");
             // The body is a JSON array of gift entries, handled like comments. The first invalid
-            // entry replies with error 200004 and stops the loop.
+            // entry replies with ERR_Param and stops the loop.
             JArray jArray = JArray.Parse(bodyStr);
             foreach (var token in jArray)
             {
@@ -200,7 +200,7 @@ namespace ET.Server
                 // Only the open id and room id are checked here, not the gift fields.
                 if (string.IsNullOrEmpty(openId) || roomId <= 0)
                 {
-                    response.Error = 200004;
+                    response.Error = ErrorCore.ERR_Param;
                     response.Message = "参数错误";
                     HttpHelper.Response(context, response);
                     return;
@@ -264,7 +264,7 @@ namespace ET.Server
                 // passes.
                 if (string.IsNullOrEmpty(openId) || roomId <= 0 || likes < 0)
                 {
-                    response.Error = 200004;
+                    response.Error = ErrorCore.ERR_Param;
                     response.Message = "参数错误";
                     HttpHelper.Response(context, response);
                     return;

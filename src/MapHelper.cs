@@ -1,4 +1,5 @@
 using System;
+using Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -50,7 +51,7 @@ namespace ET.Server
             // Born position, area, BornType and EnterState are all set before entering, because
             // PlayerEnterAreaServer then calls InitBornData.
             player.GetComponent<PlayerTempDataComponent>()?.SyncBornData(areaData.targetX, areaData.targetY, areaData.areaId);
-            player.BornType = 2;
+            player.BornType = PlayerBornType.NewBorn;
             player.EnterState = 1;
             map = PlayerEnterAreaServer(player, areaData.instanceId);
 
